@@ -25,7 +25,7 @@ namespace iTextSharp.text.pdf.parser
             file.ReadFully(bytes);
             using (UglyToad.PdfPig.PdfDocument document = UglyToad.PdfPig.PdfDocument.Open(bytes))
             {
-                foreach (var letter in document.GetPage(pageNumber).Letters)
+                foreach (UglyToad.PdfPig.Content.Letter letter in document.GetPage(pageNumber).Letters)
                     listener.Add(letter.BoundingBox);
             }
             return listener;
