@@ -342,15 +342,14 @@ namespace WinStamp
                         {
                             over.BeginText();
                           over.SetFontAndSize(font1, fmx);
-                           // For case 2 the text is centred on the left margin point, not on the
-                           // page centre.
+                           // For case 2 the text is centred on the page.
                            switch (print_header)
                            {
                                case 1:w = PdfContentByte.ALIGN_LEFT;
                                    px = size.GetLeft(borderspace);
                                     break;
                                case 2:w = PdfContentByte.ALIGN_CENTER;
-                                   px = size.GetLeft(borderspace);
+                                   px = (size.Left + size.Right) / 2;
                                     break;
                                case 3:w = PdfContentByte.ALIGN_RIGHT;
                                    px = size.GetRight(borderspace);
@@ -395,7 +394,7 @@ namespace WinStamp
                                     px = size.GetLeft(sm);
                                     break;
                                 case 1:w = PdfContentByte.ALIGN_CENTER;
-                                    px = size.GetLeft(sm);
+                                    px = (size.Left + size.Right) / 2;
                                     break;
                                 case 2:w = PdfContentByte.ALIGN_RIGHT;
                                     px = size.GetRight(sm);

@@ -113,12 +113,12 @@ namespace WinStamp.Tests
 
         [Theory]
         [InlineData(0, 20)]
-        [InlineData(1, 200)]
+        [InlineData(1, 297.5)]
         [InlineData(2, 595 - 20)]
         public void OneLineIsStampedOnTheLastPageOnly(int align, double anchor)
         {
             string output = "one" + align + ".pdf";
-            Assert.Equal(0, Run(Args(TwoPages, align == 1 ? "200" : "20", "30", align.ToString(), "9",
+            Assert.Equal(0, Run(Args(TwoPages, "20", "30", align.ToString(), "9",
                 "Signed by ACME", "1", output, "0")));
             List<Page> pages = Pages(output);
             Assert.Null(Find(pages[0], "Signed"));
@@ -169,7 +169,7 @@ namespace WinStamp.Tests
                     Assert.Null(found);
                     continue;
                 }
-                Assert.Equal(align == 3 ? 595 - 50 : 50, Anchor(found, align - 1)[0], 0);
+                Assert.Equal(new[] { 50, 297.5, 595 - 50 }[align - 1], Anchor(found, align - 1)[0], 0);
                 Assert.Equal(fromBottom == "1" ? 40 : 842 - 40, Anchor(found, align - 1)[1], 0);
                 Assert.Equal(11, found[0].FontSize, 0);
                 Letter last = found[found.Length - 1];
