@@ -443,28 +443,26 @@ namespace WinStamp
                             }
                             else
                             {
-                                // For texts of 77 characters or fewer the lengths are fixed, so
-                                // Substring throws ArgumentOutOfRangeException unless the text is
-                                // long enough. Two lines need at least 77 characters (41 + 36),
-                                // and four lines need at least 77 (61 + 16). Index 40 is dropped
-                                // in the two-line split.
+                                // For texts of 77 characters or fewer the cuts are fixed, and a
+                                // shorter text ends where it runs out. Index 40 is dropped in the
+                                // two-line split.
                                 switch (line_aligment)
                                 {
                                     //if two lines 
                                     case 2:
-                                        sl1 = 40;
-                                        el1 = 41;
-                                        sl2 = 36;
+                                        sl1 = Math.Min(40, line1length);
+                                        el1 = Math.Min(41, line1length);
+                                        sl2 = line1length - el1;
                                         break;
                                     //if four lines
-                                    case 4: sl1 = 20;
-                                            el1 = 20;
+                                    case 4: sl1 = Math.Min(20, line1length);
+                                            el1 = sl1;
 
-                                            sl2 = 20;
-                                            el2 = 41;
-                                            sl3 = 20;
-                                            el3 = 61;
-                                            sl4 = 16;
+                                            sl2 = Math.Min(20, line1length - el1);
+                                            el2 = Math.Min(41, line1length);
+                                            sl3 = Math.Min(20, line1length - el2);
+                                            el3 = Math.Min(61, line1length);
+                                            sl4 = line1length - el3;
                                             break;
                                     default:
                                         break;

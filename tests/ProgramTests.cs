@@ -131,7 +131,7 @@ namespace WinStamp.Tests
 
         [Theory]
         [InlineData(77, "2", new[] { 0, 40, 41, 77 })]
-        [InlineData(77, "4", new[] { 0, 20, 20, 40, 41, 61, 61, 77 })]
+        [InlineData(70, "4", new[] { 0, 20, 20, 40, 41, 61, 61, 70 })]
         [InlineData(100, "2", new[] { 0, 37, 38, 100 })]
         [InlineData(100, "4", new[] { 0, 20, 21, 37, 38, 57, 58, 100 })]
         public void RecordsAreCutIntoLinesAtFixedPoints(int length, string lines, int[] cuts)
@@ -179,11 +179,11 @@ namespace WinStamp.Tests
         }
 
         [Theory]
-        [InlineData("0", 4)]
-        [InlineData("2", 226.77 - 4)]
-        public void ReceiptHoldsAllPagesAndTheStampOnOnePage80mmWide(string align, double anchor)
+        [InlineData("0", 4, 77)]
+        [InlineData("2", 226.77 - 4, 50)]
+        public void ReceiptHoldsAllPagesAndTheStampOnOnePage80mmWide(string align, double anchor, int length)
         {
-            string text = Record(77), output = "receipt" + align + ".pdf";
+            string text = Record(length), output = "receipt" + align + ".pdf";
             Assert.Equal(80, Run(Args(TwoPages, "20", "30", align, "9", text, "1", output, "80")));
             Assert.False(File.Exists(@".\tmp80.pdf"));
             Page page = Pages(output).Single();
