@@ -79,8 +79,8 @@ namespace WinStamp
                     for (iPage = 1; iPage <= pdfReader.NumberOfPages; iPage++)
                     {
                         // This first pass only measures. Page 1 keeps everything from its page top
-                        // down to its lowest text, and later pages contribute only their text
-                        // height. The second loop must place pages with the same rule, or the
+                        // down to its lowest text, and later pages contribute their text height and
+                        // a 2-point gap. The second loop must place pages with the same rule, or the
                         // content overruns the computed height.
                         finder =parser.ProcessContent<TextMarginFinder>(iPage, new TextMarginFinder());
                         finder.GetLlx();
@@ -91,7 +91,7 @@ namespace WinStamp
                         if (iPage == 1)
                             maxHeight += previousSize.Height - newLly;
                         else
-                        maxHeight += h;
+                        maxHeight += h + 2;
                     }
                     // This reserves room at the bottom for the stamped lines. The caller passes
                     // line_aligment * (line_size + 2) + 4, for example 2 * 10 + 4 = 24 points for
@@ -105,8 +105,7 @@ namespace WinStamp
                     Document doc1 = new Document(nsize, 2f, 0f, 2f, 0f);
                     PdfWriter pdfWriter = PdfWriter.GetInstance(doc1, targetStream);
                     doc1.Open();
-                    // Pages are placed top-down, so top falls by each page's text height plus its
-                    // gap.
+                    // Pages are placed top-down, so top falls by each page's measured height.
                     float top = maxHeight;
                     float y;
                     float x;
@@ -116,14 +115,16 @@ namespace WinStamp
                         finder.GetLlx();
                         newLly = finder.GetLly();
                         finder.GetWidth();
-                        // The 2 extra points add a gap between stacked pages. They must match the
-                        // 2-point-per-page allowance that the caller does not add to sizeofspace.
+                        // The 2 extra points add a gap between stacked pages, as the first loop
+                        // counts them; page 1 is placed from its page top.
                         h = finder.GetHeight()+2;
+                        if (iPage == 1)
+                            h = pdfReader.GetPageSize(iPage).Height - newLly;
 
                         ctb1 = pdfWriter.DirectContent;
 
                         newPage = pdfWriter.GetImportedPage(pdfReader, iPage);
-                        // Each page is shifted so that its text box starts just below the current
+                        // Each page is shifted so that its measured part starts at the current
                         // top. The shift by -llx moves the text to the left edge of the 80 mm
                         // page.
                         y = top - (h + newLly);

@@ -192,8 +192,10 @@ namespace WinStamp.Tests
             Assert.Equal(new[] { "Page one text", "Page two text", text.Substring(0, 40), text.Substring(41) },
                 lines.Select(Text));
             Assert.Equal(2, lines[0].Min(l => l.BoundingBox.Bottom) - lines[1].Max(l => l.BoundingBox.Top), 0);
-            Assert.True(lines[1].Min(l => l.BoundingBox.Bottom) > lines[2].Max(l => l.BoundingBox.Top));
-            Assert.True(lines[0].Max(l => l.BoundingBox.Top) < page.Height);
+            // Page 1 keeps its top margin, and the pages end where the room for the two lines begins.
+            Assert.Equal(842 - Pages(TwoPages)[0].Letters.Max(l => l.BoundingBox.Top),
+                page.Height - lines[0].Max(l => l.BoundingBox.Top), 1);
+            Assert.Equal(2 * (8 + 2) + 4, lines[1].Min(l => l.BoundingBox.Bottom), 1);
             for (int n = 2; n < 4; n++)
             {
                 Assert.Equal(anchor, Anchor(lines[n], int.Parse(align))[0], 0);
