@@ -16,7 +16,7 @@ namespace WinStamp
         [STAThread]
         private static int IsPDF80 (string sourceFileName,float fWidthInMM)
         {
-            using (Stream sourceStream = new FileStream(sourceFileName, FileMode.Open))
+            using (Stream sourceStream = new FileStream(sourceFileName, FileMode.Open, FileAccess.Read))
             {
 
                 float llx=0;
@@ -57,7 +57,7 @@ namespace WinStamp
 
         private static  void NewResizePDF(string sourceFileName, string newFileName, float fSpaceForSign)
         {
-            using (Stream sourceStream = new FileStream(sourceFileName, FileMode.Open))
+            using (Stream sourceStream = new FileStream(sourceFileName, FileMode.Open, FileAccess.Read))
             {
                 using (Stream targetStream = new FileStream(newFileName, FileMode.Create, FileAccess.ReadWrite))
                 {
