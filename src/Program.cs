@@ -20,17 +20,14 @@ namespace WinStamp
             {
 
                 float llx=0;
-                float lly = 0;
-                float w=0, h;
+                float w=0;
 
                 PdfReader pdfReader = new PdfReader(sourceStream);
                 PdfReaderContentParser parser = new PdfReaderContentParser(pdfReader);
                 TextMarginFinder finder;
                 finder=parser.ProcessContent<TextMarginFinder>(1, new TextMarginFinder());
                 llx = finder.GetLlx();
-                lly = finder.GetLly();
                 w = finder.GetWidth();
-                h = finder.GetHeight();
 
                 pdfReader.Close();
                 sourceStream.Close();
@@ -38,12 +35,10 @@ namespace WinStamp
 
                 fWidthInPoints = Utilities.MillimetersToPoints(fWidthInMM);
                 float fWidthPrintInPoints;
-                float fWidthPrintInMM;
 
                 // The right edge of the text on page 1 is measured from the page origin. Only page
                 // 1 is checked, so wider later pages are not detected.
                 fWidthPrintInPoints = w + llx;
-                fWidthPrintInMM = Utilities.PointsToMillimeters(w + llx);
                
                 // Returns 1 when page 1's text fits within the given width in millimetres,
                 // otherwise 0.
@@ -66,7 +61,6 @@ namespace WinStamp
                     float maxWidth=0;
                     float maxHeight=0;
                     int iPage = 0;
-                    float fLengthLines = fSpaceForSign;
 
                     PdfReader pdfReader = new PdfReader(sourceStream);
                     PdfReaderContentParser parser = new PdfReaderContentParser(pdfReader);
@@ -96,7 +90,7 @@ namespace WinStamp
                     // This reserves room at the bottom for the stamped lines. The caller passes
                     // line_aligment * (line_size + 2) + 4, for example 2 * 10 + 4 = 24 points for
                     // two lines of size 8.
-                    maxHeight += fLengthLines;
+                    maxHeight += fSpaceForSign;
 
 
                     PdfContentByte ctb1;
