@@ -68,7 +68,7 @@ namespace WinStamp
 
                     // The starting size is only a placeholder; it is replaced for each page in the
                     // loop.
-                    Rectangle previousSize = new Rectangle(10, 10);
+                    Rectangle pageSize = new Rectangle(10, 10);
                     maxWidth= Utilities.MillimetersToPoints(80);
                     for (iPage = 1; iPage <= pdfReader.NumberOfPages; iPage++)
                     {
@@ -81,9 +81,9 @@ namespace WinStamp
                         newLly = finder.GetLly();
                         finder.GetWidth();
                         h = finder.GetHeight();
-                        previousSize = pdfReader.GetPageSize(iPage);
+                        pageSize = pdfReader.GetPageSize(iPage);
                         if (iPage == 1)
-                            maxHeight += previousSize.Height - newLly;
+                            maxHeight += pageSize.Height - newLly;
                         else
                         maxHeight += h + 2;
                     }
@@ -156,13 +156,13 @@ namespace WinStamp
  
             float px, py;
 
-            int isPDF80 = 0, isWIDth = 0;
+            int isPDF80 = 0, header_at_bottom = 0;
             int fits80 = 0;
 
-            int fmx = 0;
+            int header_size = 0;
 
             string sptext = "";
-            string lrws = "";
+            string header_text = "";
             string destFileName = "";
             
 
@@ -214,8 +214,7 @@ namespace WinStamp
             if (!iOK) isPDF80 = 0;
 
             // The trailing arguments are read only as a block, so 13 to 19 extra arguments cause
-            // an IndexOutOfRangeException. lrws (args[19]) is the heading text, and an empty value
-            // means no heading.
+            // an IndexOutOfRangeException. An empty header_text (args[19]) means no heading.
             if (args.Length > 12)
             {
                 iOK = int.TryParse(args[12], out print_footer);
@@ -235,13 +234,13 @@ namespace WinStamp
                 iOK = float.TryParse(args[16], out ang);
                 if (!iOK) ang = 0.0f;
 
-                iOK = int.TryParse(args[17], out fmx);
-                if (!iOK) fmx = 10;
+                iOK = int.TryParse(args[17], out header_size);
+                if (!iOK) header_size = 10;
 
-                iOK = int.TryParse(args[18], out isWIDth);
-                if( !iOK) isWIDth=0;
+                iOK = int.TryParse(args[18], out header_at_bottom);
+                if( !iOK) header_at_bottom=0;
 
-                lrws = args[19];
+                header_text = args[19];
 
 
 
@@ -251,8 +250,8 @@ namespace WinStamp
             // An explicit 0 is treated like "unset" and gets the same defaults as a failed parse.
             if (sm == 0)
                sm = 12.0f;
-            if (fmx == 0)
-                fmx = 10;
+            if (header_size == 0)
+                header_size = 10;
             
             if (borderspace == 0.0f)
                 borderspace = 20;
@@ -317,7 +316,7 @@ namespace WinStamp
 
                 // Starting at page 1 is needed only for the heading; otherwise just the last page
                 // is visited.
-                if ((lrws != "")||( i_only==1 ))
+                if ((header_text != "")||( i_only==1 ))
                     j = 1;
                 else
                     j = pages;
@@ -333,10 +332,10 @@ namespace WinStamp
                     // The heading goes on page 1, or on every page when print_footer is nonzero.
                     if ((i == 1) || ((print_footer != 0)))
                     {
-                       if (lrws != "")
+                       if (header_text != "")
                         {
                             over.BeginText();
-                          over.SetFontAndSize(font1, fmx);
+                          over.SetFontAndSize(font1, header_size);
                            // For case 2 the text is centred on the page.
                            switch (print_header)
                            {
@@ -354,9 +353,9 @@ namespace WinStamp
                                    break;
                            }
 
-                           // A nonzero isWIDth moves the heading to the bottom margin instead of
-                           // the top.
-                           if (isWIDth != 0)
+                           // A nonzero header_at_bottom moves the heading to the bottom margin
+                           // instead of the top.
+                           if (header_at_bottom != 0)
                            {
                                py = size.GetBottom(headerborderspace);
                            }
@@ -367,7 +366,7 @@ namespace WinStamp
 
                           
                           over.ShowTextAligned(
-                              w, lrws,
+                              w, header_text,
                               px, py, ang);
                           over.EndText();
                       }
